@@ -14,7 +14,6 @@ using Communication.Model;
 using Communication;
 using Microsoft.Win32;
 using System.Windows;
-using Multilanguage;
 
 namespace Communication.Wifi
 {
