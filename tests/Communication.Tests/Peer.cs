@@ -24,9 +24,9 @@ namespace Communication.Tests
         private TcpListener _listener;
         private NetworkStream _stream;
 
-        public Peer(string name = "phone")
+        public Peer(string name = "phone", long address = 0)
         {
-            Address = 0x00A0B0C00000L | (uint)Interlocked.Increment(ref _next);
+            Address = address != 0 ? address : 0x00A0B0C00000L | (uint)Interlocked.Increment(ref _next);
             Name = name;
         }
 
@@ -76,10 +76,16 @@ namespace Communication.Tests
         /// </summary>
         public void AcceptSpp()
         {
-            _tcp = AcceptFrom(_listener);
-            _stream = _tcp.GetStream();
+            Accept(_listener);
             var head = ReadExact(9);
             ReadExact(head[8]);
+        }
+
+        public Peer Accept(TcpListener listener)
+        {
+            _tcp = AcceptFrom(listener);
+            _stream = _tcp.GetStream();
+            return this;
         }
 
         private static TcpClient AcceptFrom(TcpListener listener)
@@ -95,7 +101,12 @@ namespace Communication.Tests
         /// <summary>
         /// Opens the app's file channel and says hello with this address.
         /// </summary>
-        public Peer ConnectFileChannel()
+        public Peer FileChannel()
+        {
+            return new Peer(Name, Address).ConnectFileChannel();
+        }
+
+        private Peer ConnectFileChannel()
         {
             _tcp = new TcpClient("127.0.0.1", Communication.Wifi.WifiWraper.GetInstance().FileServerPort);
             _stream = _tcp.GetStream();

@@ -136,6 +136,26 @@ namespace Communication.Tests
         }
 
         /// <summary>
+        /// Runs an action that ends in DisposeAllDevice (which stops the file server and the
+        /// Wi-Fi services), then starts them again as a reconnect does.
+        /// </summary>
+        public static void StopsWifi(Action disposeAll)
+        {
+            Func<int> stops = () =>
+            {
+                lock (Logs)
+                {
+                    return Logs.Count(l => l.Contains("file server stopped"));
+                }
+            };
+            var before = stops();
+            disposeAll();
+            Assert.True(WaitFor(() => stops() > before));
+            Thread.Sleep(200);
+            System.Threading.Tasks.Task.Run(() => Communication.Wifi.WifiWraper.GetInstance().StartWifiMantual()).Wait();
+        }
+
+        /// <summary>
         /// Runs the test with TransManager using the context of that application mode.
         /// </summary>
         public static void WithMode(EMApplicationMode mode, Action test)
