@@ -15,10 +15,11 @@ namespace Communication.Tests
 {
     public class ConnectTests
     {
-        static ShareEndUser Located(Peer peer, EmEndType type = EmEndType.Pc)
+        internal static ShareEndUser Located(Peer peer, EmEndType type = EmEndType.Pc)
         {
             TestApp.Start();
-            return BlueToothQueue.GetInstance().RegisterLocateClient(null, (ulong)peer.Address, peer.Address + 1, 0, peer.Name, "", type);
+            BlueToothQueue.GetInstance().RegisterLocateClient(null, (ulong)peer.Address, peer.Address + 1, 0, peer.Name, "", type);
+            return BlueToothQueue.GetInstance().Find((ulong)peer.Address);
         }
 
         static void Run(string command, Peer peer)

@@ -1,4 +1,3 @@
-using Communication.BlueTooth;
 using Communication.Model;
 using Xunit;
 
@@ -16,8 +15,7 @@ namespace Communication.Tests
         {
             using (var peer = new Peer().ListenSpp())
             {
-                TestApp.Start();
-                var end = BlueToothQueue.GetInstance().RegisterLocateClient(null, (ulong)peer.Address, 1, 0, "pc", "", EmEndType.Pc);
+                var end = ConnectTests.Located(peer);
                 Run("connect", peer);
                 peer.AcceptSpp();
                 Assert.True(TestApp.WaitFor(() => end.ConntionState == EmConnState.BlueTooth_Connected));

@@ -104,7 +104,7 @@ namespace Communication.BlueTooth
         /// <summary>
         /// An end found by scanning, created or updated.
         /// </summary>
-        public ShareEndUser RegisterLocateClient(wclRfCommClient client, ulong blueaddr, long leAddress, ulong apaddr, string remoteName, string pcBlueName, EmEndType endType)
+        public void RegisterLocateClient(wclRfCommClient client, ulong blueaddr, long leAddress, ulong apaddr, string remoteName, string pcBlueName, EmEndType endType)
         {
             bool added;
             var end = GetOrAdd(blueaddr, out added);
@@ -126,7 +126,6 @@ namespace Communication.BlueTooth
             {
                 OnSearchedEndPoint?.Invoke(end, true);
             }
-            return end;
         }
 
         /// <summary>
