@@ -108,6 +108,21 @@ namespace wclBluetooth
             }
         }
 
+        // Writes raw bytes to a connected link (null: not connected).
+        internal static int Write(TcpClient tcp, object writeSync, byte[] data)
+        {
+            if (tcp == null) return (int)wclBluetoothError.WCL_E_BLUETOOTH_NOT_CONNECTED;
+            try
+            {
+                lock (writeSync) tcp.GetStream().Write(data, 0, data.Length);
+                return 0;
+            }
+            catch (Exception)
+            {
+                return (int)wclBluetoothError.WCL_E_BLUETOOTH_WRITE_FAILED;
+            }
+        }
+
         internal static void Shut(TcpClient tcp)
         {
             try

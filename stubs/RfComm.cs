@@ -140,16 +140,7 @@ namespace wclBluetooth
 
         public int Write(byte[] data)
         {
-            if (!_connected) return (int)wclBluetoothError.WCL_E_BLUETOOTH_NOT_CONNECTED;
-            try
-            {
-                lock (_writeSync) _tcp.GetStream().Write(data, 0, data.Length);
-                return 0;
-            }
-            catch (Exception)
-            {
-                return (int)wclBluetoothError.WCL_E_BLUETOOTH_WRITE_FAILED;
-            }
+            return RadioAir.Write(_connected ? _tcp : null, _writeSync, data);
         }
 
         public int Disconnect()
@@ -218,17 +209,7 @@ namespace wclBluetooth
 
         public int Write(byte[] data)
         {
-            TcpClient tcp = _tcp;
-            if (!_connected || tcp == null) return (int)wclBluetoothError.WCL_E_BLUETOOTH_NOT_CONNECTED;
-            try
-            {
-                lock (_writeSync) tcp.GetStream().Write(data, 0, data.Length);
-                return 0;
-            }
-            catch (Exception)
-            {
-                return (int)wclBluetoothError.WCL_E_BLUETOOTH_WRITE_FAILED;
-            }
+            return RadioAir.Write(_connected ? _tcp : null, _writeSync, data);
         }
 
         public int Disconnect()

@@ -127,7 +127,7 @@ namespace Communication
                 Console.WriteLine("no file");
                 return;
             }
-            var inner = files.Select(f => new PacketFile { Name = Path.GetFileName(f), FileFullPath = f, FileSize = new FileInfo(f).Length, Size = new FileInfo(f).Length }).ToList();
+            var inner = files.Select(f => new FileInfo(f)).Select(f => new PacketFile { Name = f.Name, FileFullPath = f.FullName, FileSize = f.Length, Size = f.Length }).ToList();
             PackageBase package = inner[0];
             if (files.Length > 1)
             {
