@@ -7,6 +7,7 @@ using Communication.BlueTooth;
 using Communication.Common;
 using Communication.Model;
 using Communication.Wifi;
+using Newtonsoft.Json.Linq;
 
 namespace Communication
 {
@@ -52,6 +53,9 @@ namespace Communication
             TransManager.Instance.RevicedTransRequest += t =>
                 Console.WriteLine("request {0} {1} {2} bytes from {3}", t.TransId, t.Package.Name, t.Package.Size, t.EndUser);
             TransManager.Instance.RevicedTransCancel += t => Console.WriteLine("cancelled {0} {1}", t.TransId, t.Package.Name);
+            BlueToothDevice.GetInstance().OnSeriveReviceData += OnPeerText;
+            BlueToothDevice.GetInstance().OnClientReviceData += OnPeerText;
+            WifiWraper.GetInstance().OnRevCommandData += OnPeerText;
 
             var bluetooth = BlueToothDevice.GetInstance();
             bluetooth.TurnOn();
@@ -104,6 +108,7 @@ namespace Communication
             }
             else if (words[0] == "connect")
             {
+                WifiWraper.GetInstance().StartWifiMantual().Wait();
                 BlueToothDevice.GetInstance().Connect(end);
             }
             else if (words[0] == "notify")
@@ -113,11 +118,33 @@ namespace Communication
             else if (end.ConntionState == EmConnState.BlueTooth_Connecting)
             {
                 TransManager.Instance.DoUserCancelConnecting(end);
+                StartWifiAfterRelease();
             }
             else
             {
                 TransManager.Instance.DoUserDisconnected(end);
+                StartWifiAfterRelease();
             }
+        }
+
+        /// <summary>
+        /// A peer's disconnect request, by Bluetooth or the command channel, ends in DisposeAllDevice.
+        /// </summary>
+        static void OnPeerText(ShareEndUser end, string text)
+        {
+            if (JObject.Parse(text).Value<int?>("type") == (int)NDataType.DISCONNECT_REQUEST)
+            {
+                StartWifiAfterRelease();
+            }
+        }
+
+        /// <summary>
+        /// Every disconnect ends in DisposeAllDevice (at most 600 ms after it begins), which stops
+        /// the Wi-Fi services; as ReConnecting does, they are started again for the next connection.
+        /// </summary>
+        static void StartWifiAfterRelease()
+        {
+            DelayWorker.DelayInvoke(1000, () => WifiWraper.GetInstance().StartWifiMantual().Wait());
         }
 
         static void Send(ShareEndUser end, string[] files)

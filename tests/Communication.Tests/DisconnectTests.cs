@@ -1,3 +1,4 @@
+using System.Net.Sockets;
 using Communication.Model;
 using Xunit;
 
@@ -68,6 +69,13 @@ namespace Communication.Tests
                     Assert.True(TestApp.HasStatus(other, EmUserUIState.DisConnectRemote));
                     Assert.True(pc.WaitClosed());
                 });
+            }
+            using (var next = new Peer())
+            {
+                TestApp.Connected(next);
+                next.SendText(new { type = 10, devicename = "Phone N" });
+                var port = int.Parse(((string)next.ReadUntil(11)["wifiserver"]).Split(':')[1]);
+                new TcpClient("127.0.0.1", port).Close();
             }
         }
     }

@@ -137,22 +137,22 @@ namespace Communication.Tests
 
         /// <summary>
         /// Runs an action that ends in DisposeAllDevice (which stops the file server and the
-        /// Wi-Fi services), then starts them again as a reconnect does.
+        /// Wi-Fi services), then waits for the program to start them again.
         /// </summary>
         public static void StopsWifi(Action disposeAll)
         {
-            Func<int> stops = () =>
+            Func<string, int> count = text =>
             {
                 lock (Logs)
                 {
-                    return Logs.Count(l => l.Contains("file server stopped"));
+                    return Logs.Count(l => l.Contains(text));
                 }
             };
-            var before = stops();
+            var stops = count("file server stopped");
+            var starts = count("file server started");
             disposeAll();
-            Assert.True(WaitFor(() => stops() > before));
-            Thread.Sleep(200);
-            System.Threading.Tasks.Task.Run(() => Communication.Wifi.WifiWraper.GetInstance().StartWifiMantual()).Wait();
+            Assert.True(WaitFor(() => count("file server stopped") > stops));
+            Assert.True(WaitFor(() => count("file server started") > starts), "the file server was not started again");
         }
 
         /// <summary>
