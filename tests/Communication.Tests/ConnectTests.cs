@@ -144,7 +144,7 @@ namespace Communication.Tests
                 Assert.True(TestApp.HasStatus(end, EmUserUIState.ConnectConfirmed));
                 Assert.True(TestApp.WaitFor(() => WifiWraper.GetInstance().ReadyToConnect()));
                 Assert.True(EvritraBusiness.PhoneAsP2POwner);
-                Assert.Equal("aa:bb:cc:dd:ee:01", TransManager.Instance.lastTargetDevice);
+                Assert.True(TestApp.WaitFor(() => TransManager.Instance.lastTargetDevice == "aa:bb:cc:dd:ee:01"));
                 Assert.True(TransManager.Instance.IsKeepP2PAlive());
                 EvritraBusiness.PhoneAsP2POwner = false;
                 WifiWraper.GetInstance().RestUpdateConfirm();

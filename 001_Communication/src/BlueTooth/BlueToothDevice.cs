@@ -927,11 +927,11 @@ namespace Communication.BlueTooth
 
 			    Client.Address = (long)bendpoint.ReadIPAddr;
 
-			    error = ConnectToService(Client);
-                // The state is set to Connecting after ConnectToService, whatever it returned. A
-                // failure is corrected later in Client_OnConnect.
+                // The state is set to Connecting before ConnectToService, whose OnConnect may
+                // come on another thread before it returns and sets the final state.
                 bendpoint.BlueClient.ClientSelf = Client;
                 bendpoint.ConntionState = EmConnState.BlueTooth_Connecting;
+			    error = ConnectToService(Client);
 
 			    _logger.Warn("开始连接一个client Connect");
 		    }
