@@ -927,8 +927,8 @@ namespace Communication.BlueTooth
 
 			    Client.Address = (long)bendpoint.ReadIPAddr;
 
-                // The state is set to Connecting before ConnectToService, whose OnConnect may
-                // come on another thread before it returns and sets the final state.
+                // The state is set to Connecting before ConnectToService: its OnConnect, which sets
+                // the final state, may come on another thread before ConnectToService returns.
                 bendpoint.BlueClient.ClientSelf = Client;
                 bendpoint.ConntionState = EmConnState.BlueTooth_Connecting;
 			    error = ConnectToService(Client);
