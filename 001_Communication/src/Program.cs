@@ -17,7 +17,7 @@ namespace Communication
     /// </summary>
     class Program
     {
-        static int Main(string[] args)
+        static void Main(string[] args)
         {
             Start();
             string line;
@@ -34,7 +34,7 @@ namespace Communication
             }
             BlueToothDevice.GetInstance().TurnOff();
             WifiWraper.GetInstance().CloseAll();
-            return 0;
+            Environment.Exit(0);
         }
 
         /// <summary>
