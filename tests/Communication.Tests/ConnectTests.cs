@@ -40,7 +40,9 @@ namespace Communication.Tests
                 var hello = peer.ReadUntil((int)NDataType.B_WLB_GETINFO_REQUEST);
                 Assert.Equal(EvritraBusiness.LocalWifiAddr, (string)hello["wifiserver"]);
 
-                peer.SendText(new { type = 11, devicename = "PC B", wifiserver = "127.0.0.7:4000", aptype = 1, apaddr = "NetB", appwd = "pwB" });
+                peer.Send(Peer.TextFrame(new { type = 11, devicename = "PC B", wifiserver = "127.0.0.7:4000", aptype = 1, apaddr = "NetB", appwd = "pwB" })
+                    .Concat(Peer.TextFrame(new { type = 3, uuid = "after-info", filename = "a.txt", count = 1 })).ToArray());
+                Assert.NotNull(TestApp.Wait(TestApp.Requests, t => t.TransId == "after-info"));
                 Assert.True(TestApp.WaitFor(() => end.UserName == "PC B"));
                 Assert.Equal("127.0.0.7", CommunicationLayer.ConvertToRealAddr(end.WifiAddrUInt));
                 Assert.Equal("NetB", end.ApAddr);

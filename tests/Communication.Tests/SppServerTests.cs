@@ -33,11 +33,11 @@ namespace Communication.Tests
             using (var peer = new Peer())
             {
                 TestApp.Connected(peer);
-                var two = Peer.TextFrame(new { type = 3, uuid = "join-1", filename = "1.txt", count = 1 })
-                    .Concat(Peer.TextFrame(new { type = 3, uuid = "join-2", filename = "2.txt", count = 1 })).ToArray();
-                peer.Send(two);
+                var thumb = Peer.Frame(2, new byte[3000]);
+                peer.Send(thumb.Concat(Peer.TextFrame(new { type = 3, uuid = "join-1", filename = "1.txt", count = 1 }))
+                    .Concat(Peer.TextFrame(new { type = 3, uuid = "join-2", filename = "2.txt", count = 1 })).ToArray());
                 var split = Peer.TextFrame(new { type = 3, uuid = "join-3", filename = "3.txt", count = 1 });
-                peer.Send(split.Take(3).ToArray());
+                peer.Send(thumb.Concat(split.Take(3)).ToArray());
                 System.Threading.Thread.Sleep(100);
                 peer.Send(split.Skip(3).Take(10).ToArray());
                 System.Threading.Thread.Sleep(100);

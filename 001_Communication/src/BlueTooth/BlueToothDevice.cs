@@ -720,40 +720,40 @@ namespace Communication.BlueTooth
 			{
 				return;
 			}
-			// Only the first completed message is read here, and datas is used without a null
-			// check.
-			MessageData datas = decoder.PopData();
-
             wclRfCommClient Client = (wclRfCommClient)Sender;
-            string tmp = datas.GetText();
-	        if (TransManager.IsLogDetail)
-	        {
-				_logger.Info("Client_OnData [" + Client.Address.ToString("X") + "] " + tmp.Substring(0, Math.Min(15, tmp.Length)) + "...");
-	        }
+			// Every message the packet completed is handled in order, until PopData returns null.
+			for (MessageData datas = decoder.PopData(); datas != null; datas = decoder.PopData())
+			{
+	            string tmp = datas.GetText();
+		        if (TransManager.IsLogDetail)
+		        {
+					_logger.Info("Client_OnData [" + Client.Address.ToString("X") + "] " + tmp.Substring(0, Math.Min(15, tmp.Length)) + "...");
+		        }
 
-            try
-            {
-	            if (OnClientReviceData != null)
+	            try
 	            {
-		            // The Bluetooth address is a long in the library but a ulong in the connection
-		            // queue, so it is cast before Find.
-		            ulong tmpaddr = (ulong) Client.Address;
-		            var etpCli = blueConns.Find(tmpaddr);
+		            if (OnClientReviceData != null)
+		            {
+			            // The Bluetooth address is a long in the library but a ulong in the connection
+			            // queue, so it is cast before Find.
+			            ulong tmpaddr = (ulong) Client.Address;
+			            var etpCli = blueConns.Find(tmpaddr);
 
-		            if (etpCli != null)
-		            {
-			            OnClientReviceData(etpCli, tmp);
-		            }
-		            else
-		            {
-		                _logger.Error("can not find bluetooth");
+			            if (etpCli != null)
+			            {
+				            OnClientReviceData(etpCli, tmp);
+			            }
+			            else
+			            {
+			                _logger.Error("can not find bluetooth");
+			            }
 		            }
 	            }
-            }
-            catch (Exception e)
-            {
-	            _logger.Error(e);
-            }
+	            catch (Exception e)
+	            {
+		            _logger.Error(e);
+	            }
+			}
         }
 
 

@@ -55,14 +55,14 @@ namespace Communication.Message
         }
 
         /// <summary>
-        /// Drops the partial bytes and the queued frames.
+        /// Gives back the room a large frame, such as a thumbnail, left in the buffer. The queued
+        /// frames and the bytes of a frame that isn't whole yet stay.
         /// </summary>
         public void Reset()
         {
             lock (this)
             {
-                _buffer.Clear();
-                _frames.Clear();
+                _buffer.TrimExcess();
             }
         }
     }
