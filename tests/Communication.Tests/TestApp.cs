@@ -130,6 +130,14 @@ namespace Communication.Tests
             }
         }
 
+        public static int Count(string text)
+        {
+            lock (Logs)
+            {
+                return Logs.Count(l => l.Contains(text));
+            }
+        }
+
         public static bool HasStatus(ShareEndUser end, EmUserUIState state)
         {
             return Wait(Statuses, s => s.Key == end && s.Value == state).Key != null;
@@ -141,18 +149,11 @@ namespace Communication.Tests
         /// </summary>
         public static void StopsWifi(Action disposeAll)
         {
-            Func<string, int> count = text =>
-            {
-                lock (Logs)
-                {
-                    return Logs.Count(l => l.Contains(text));
-                }
-            };
-            var stops = count("file server stopped");
-            var starts = count("file server started");
+            var stops = Count("file server stopped");
+            var starts = Count("file server started");
             disposeAll();
-            Assert.True(WaitFor(() => count("file server stopped") > stops));
-            Assert.True(WaitFor(() => count("file server started") > starts), "the file server was not started again");
+            Assert.True(WaitFor(() => Count("file server stopped") > stops));
+            Assert.True(WaitFor(() => Count("file server started") > starts), "the file server was not started again");
         }
 
         /// <summary>

@@ -251,9 +251,18 @@ namespace Communication.Tests
                 end.EndType = EmEndType.Pc;
                 end.ApAddr = "PcNet";
                 end.ApPassword = "pcpass12";
+                end.WifiDirectAddr = "127.0.0.1:" + peer.Port;
+                var joins = TestApp.Count("开始连接到远程Ap");
                 var uuid = (string)Send(peer, TempFile("p.txt", Bytes(5)))["uuid"];
                 peer.SendText(new { type = 4, uuid, status = 1 });
                 Assert.True(TestApp.WaitFor(() => WifiWraper.GetCurrConnSSID() != null && WifiWraper.GetCurrConnSSID().SSID == "PcNet"));
+                TransManager.Queue.ClearAll();
+
+                var states = TestApp.Count("连接状态: True");
+                uuid = (string)Send(peer, TempFile("q.txt", Bytes(5)))["uuid"];
+                peer.SendText(new { type = 4, uuid, status = 1 });
+                Assert.True(TestApp.WaitFor(() => TestApp.Count("连接状态: True") > states));
+                Assert.Equal(joins + 1, TestApp.Count("开始连接到远程Ap"));
                 TransManager.Queue.ClearAll();
             }
         }

@@ -42,7 +42,15 @@ namespace Communication.Tests
             }
             finally
             {
+                w.StopFileTransServer();
                 Task.Run(() => w.StartWifiMantual().Wait()).Wait();
+            }
+            using (var peer = new Peer())
+            using (var files = peer.FileChannel())
+            {
+                files.SendText(new { cmd = "after-hello" });
+                Assert.True(TestApp.WaitFor(() => TestApp.Logged("after-hello")));
+                Assert.Equal(1, TestApp.Count("OnWifiClientConnect join in " + peer.Address.ToString("X")));
             }
         }
 
@@ -58,8 +66,8 @@ namespace Communication.Tests
                 w.GetSSID(ref pwd);
                 Assert.True(WifiWraper.SetSSID_Pwd("NewNet", "newkey12"));
                 Assert.Equal(Tuple.Create("NewNet", "newkey12"), w.GetNetAndPwdInfor());
-                Assert.Equal(TestApp.HotspotSsid, w.GetSSID(ref pwd));
-                Assert.Equal(TestApp.HotspotKey, pwd);
+                Assert.Equal("NewNet", w.GetSSID(ref pwd));
+                Assert.Equal("newkey12", pwd);
                 Assert.False(WifiWraper.SetSSID_Pwd(new string('s', 33), "k"));
                 Assert.False(WifiWraper.SetSSID_Pwd("", "k"));
                 Assert.False(WifiWraper.SetSSID_Pwd("s", new string('k', 64)));
@@ -84,6 +92,9 @@ namespace Communication.Tests
             Assert.Equal("HomeNet", info.SSID);
             Assert.False(string.IsNullOrEmpty(info.BSSID));
             Assert.Equal(5180, WifiWraper.GetCurrConnFreq());
+            var channel = typeof(wclWiFi.wclWiFiClient).Assembly.GetType("wclWiFi.SimulatedWiFi").GetField("Channel", BindingFlags.NonPublic | BindingFlags.Static);
+            channel.SetValue(null, 6);
+            Assert.Equal(2437, WifiWraper.GetCurrConnFreq());
             try
             {
                 WifiWraper.ChangeWlanState(false);
@@ -142,6 +153,16 @@ namespace Communication.Tests
             Assert.False(bt.CheckBluetoothState());
             Assert.False(bt.CloseBlueTooth());
             Assert.True(bt.IsAvailable());
+            var radio = new wclBluetooth.wclBluetoothManager()[0];
+            try
+            {
+                Assert.Equal(0, bt.TurnOff());
+                Assert.False(radio.Available);
+            }
+            finally
+            {
+                radio.TurnOn();
+            }
         }
 
         [Fact]

@@ -217,6 +217,7 @@ namespace Communication.BlueTooth
         public int TurnOn()
 		{
 		    _logger.Info("bluetooth turn on");
+			if (wclBluetoothManager != null) CloseAll();
 			Initialize();
 			int error = -1;
 			wclBluetoothRadio theRadio = GetRadio();
@@ -228,11 +229,11 @@ namespace Communication.BlueTooth
 	    public int TurnOff()
 	    {
 	        _logger.Info("bluetooth turn off");
-			CloseAll();
 			int error = -1;
 			wclBluetoothRadio theRadio = GetRadio();
 		    if (theRadio != null)
 		        error = theRadio.TurnOff();
+			CloseAll();
 			return error;
 		}
 
@@ -343,7 +344,7 @@ namespace Communication.BlueTooth
 
         /// <summary>
         /// Initialize must run before Open, listen or search. Every call builds new library
-        /// objects, and TurnOn calls it each time.
+        /// objects, and TurnOn calls it each time, after closing the ones it had.
         /// </summary>
         public void Initialize()
         {
@@ -605,6 +606,7 @@ namespace Communication.BlueTooth
     		catch (Exception e)
 			{
 				_logger.Error(e);
+				return;
 			}
 
 		    // A nonzero result means the beacon is already known, and the frame is not collected
@@ -838,6 +840,7 @@ namespace Communication.BlueTooth
             if (Error != 0)
             {
                 _logger.Info($"GattClient_OnDisconnect Error {Error}");
+                return;
             }
 
             wclGattOperationFlag flag = wclGattOperationFlag.goReadFromDevice;

@@ -238,19 +238,22 @@ namespace Communication.Wifi
         {
             _logger.Info("StartFileServer ");
             // The lock stops two callers from both subscribing the handlers and starting the
-            // server. A second start attaches no duplicate handlers while the flag is set.
+            // server. The handlers are attached to the shared server on the first start only.
             lock (_ServerLock)
             {
                 if (!bRunFileServer)
                 {
-                    wifiNettyFileServer = CNettyFileServer.GetInstance();
-                    wifiNettyFileServer.OnTransRequest += WifiNettyFileServer_OnTransRequest;
-                    wifiNettyFileServer.OnChannelChange += WifiNettyFileServer_OnChannelChange;
-                    wifiNettyFileServer.OnProcessChange += WifiFileServer_OnProcessChange;
-                    wifiNettyFileServer.OnClientSendProcessChange += WifiNettyFileServer_OnClientSendProcessChange;
-                    wifiNettyFileServer.OnClientSendProcessResult += WifiNettyFileServer_OnClientSendProcessResult;
-                    wifiNettyFileServer.OnResult += WifiFileServer_OnResult;
-                    wifiNettyFileServer.OnPort += WifiNettyFileServer_OnPort;
+                    if (wifiNettyFileServer == null)
+                    {
+                        wifiNettyFileServer = CNettyFileServer.GetInstance();
+                        wifiNettyFileServer.OnTransRequest += WifiNettyFileServer_OnTransRequest;
+                        wifiNettyFileServer.OnChannelChange += WifiNettyFileServer_OnChannelChange;
+                        wifiNettyFileServer.OnProcessChange += WifiFileServer_OnProcessChange;
+                        wifiNettyFileServer.OnClientSendProcessChange += WifiNettyFileServer_OnClientSendProcessChange;
+                        wifiNettyFileServer.OnClientSendProcessResult += WifiNettyFileServer_OnClientSendProcessResult;
+                        wifiNettyFileServer.OnResult += WifiFileServer_OnResult;
+                        wifiNettyFileServer.OnPort += WifiNettyFileServer_OnPort;
+                    }
                     wifiNettyFileServer.StartFileServer();
                     bRunFileServer = true;
 
@@ -447,9 +450,8 @@ namespace Communication.Wifi
         }
 
         /// <summary>
-        /// Starts Wi-Fi Direct and the file server, each only if it is not running yet. A failed
-        /// Direct start still leaves bRunWifiDirectServer true, so no retry happens until
-        /// StopWifiServer runs.
+        /// Starts Wi-Fi Direct and the file server, each only if it is not running yet. A Direct
+        /// start that fails or times out clears bRunWifiDirectServer, so the next call tries again.
         /// </summary>
         public  async Task StartWifiMantual(bool startSelfFileServer = true, string targetWifiAddr="") {
             var startwifiap = false;
@@ -500,6 +502,7 @@ namespace Communication.Wifi
                     {
                         _logger.Error(ex, "wifi direct 启动失败 ");
                     }
+                    bRunWifiDirectServer = startwifiap;
                 }
             }
 
@@ -528,8 +531,8 @@ namespace Communication.Wifi
         }
 
         /// <summary>
-        /// Only stops the server. The handlers stay subscribed to the shared instance, so a later
-        /// start adds them a second time.
+        /// Only stops the server. The handlers stay subscribed to the shared instance, and a later
+        /// start uses them again.
         /// </summary>
         public void StopFileTransServer()
         {
@@ -620,15 +623,14 @@ namespace Communication.Wifi
         }
 
         /// <summary>
-        /// Stops the file server directly, without the lock or resetting bRunFileServer, so a later
-        /// StartFileTransServer will not restart it.
+        /// Stops the Wi-Fi services and the file server, so a later start runs them again.
         /// </summary>
         public void CloseAll()
         {
             GetInstance().StopWifiServer();
             if (wifiNettyFileServer != null)
             {
-                wifiNettyFileServer.StopServer();
+                StopFileTransServer();
             }
             if (wifiSoftAPHost != null)
             {
@@ -686,6 +688,7 @@ namespace Communication.Wifi
                 }
                 connState = new WifiConnState();
                 connState.ApClient = apClient;
+                connState.WifiAddress = trInfo.EndUser.WifiDirectAddr;
                 lsConn.Add(connState);
             }
             _logger.Info(string.Format("连接状态: {0} ", connState.ApClient.bSoftClientCon));
@@ -846,10 +849,11 @@ namespace Communication.Wifi
         {
             foreach (var channel in NativeWifi.GetConnectedNetworkFreq())
             {
-                // Works out the frequency in MHz from the 5 GHz channel number using the first
-                // connected network. Channel 36 gives 5180 and channel 149 gives 5745; 2.4 GHz
-                // channels give wrong values.
-                return (channel - 36) * 5 + 5180;
+                // Works out the frequency in MHz from the channel number using the first
+                // connected network. 2.4 GHz channel 1 gives 2412 and 14 gives 2484; 5 GHz
+                // channel 36 gives 5180 and channel 149 gives 5745.
+                if (channel == 14) return 2484;
+                return channel < 14 ? channel * 5 + 2407 : (channel - 36) * 5 + 5180;
             }
             return 0;
         }
@@ -867,8 +871,8 @@ namespace Communication.Wifi
         }
 
         /// <summary>
-        /// Cached after the first non-empty SSID. Later changes to the hotspot settings are not
-        /// seen, and an empty result is fetched again on every call.
+        /// Cached after the first non-empty SSID until SetSSID_Pwd changes the hotspot settings. An
+        /// empty result is fetched again on every call.
         /// </summary>
         public string GetSSID(ref string pwd)
         {
@@ -943,6 +947,7 @@ namespace Communication.Wifi
             ssidBytes.CopyTo(settings, 4);
             pwdBytes.CopyTo(settings, 70);
             key.SetValue("PrivateConnectionSettings", settings);
+            GetInstance().ssid = null;
             return true;
         }
 
@@ -972,7 +977,7 @@ namespace Communication.Wifi
         {
             bool isOn = false;
             wclWiFiClient client = new wclWiFiClient();
-            // On an open or enumeration failure the client is not closed before returning.
+            // An open failure returns at once; an enumeration failure closes the client first.
             if (client.Open() != 0)
             {
                 return isOn;
@@ -981,6 +986,7 @@ namespace Communication.Wifi
             wclWiFiInterfaceData[] interfaces = null;
             if (client.EnumInterfaces(out interfaces) != 0)
             {
+                client.Close();
                 return isOn;
             }
 
