@@ -46,7 +46,7 @@ namespace Communication
             TransManager.Instance.Initialize();
             WifiWraper.GetInstance().Initialize();
             BlueToothQueue.GetInstance().OnSearchedEndPoint += (end, add) =>
-                Console.WriteLine("{0} {1:X12} {2} {3}", add ? "found" : "lost", end.ReadIPAddr, end.EndType, end.UserName);
+                Console.WriteLine("{0} {1:X12} {2} {3}", add ? "found" : "lost", end.BlueAddr, end.EndType, end.UserName);
             CommunicationLayer.Instance.OnConnectStatusChanged += (end, state) => Console.WriteLine("status {0} {1}", end, state);
             CommunicationLayer.Instance.OnSettingConfigChanged += settings =>
                 Console.WriteLine("settings " + string.Join(", ", settings.Select(s => s.Key + "=" + s.Value)));

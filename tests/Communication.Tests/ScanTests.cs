@@ -77,12 +77,12 @@ namespace Communication.Tests
             long ap = 0x0000AA0000C1, blue = 0x00B1B2B3B401, le = 0x0000CC0000C1;
             Peer.Beacon(le, Peer.PhoneFrame(ap, 2, 2, 0, "Phone"));
             Peer.Beacon(le, Peer.PhoneFrame(ap, 2, 1, blue, "My "));
-            var found = TestApp.Wait(TestApp.Searched, s => s.Value && s.Key.ReadIPAddr == (ulong)blue).Key;
+            var found = TestApp.Wait(TestApp.Searched, s => s.Value && s.Key.BlueAddr == (ulong)blue).Key;
             Assert.Equal("My Phone", found.UserName);
             Assert.Equal(EmEndType.Phone, found.EndType);
             Assert.Equal(le, found.ActiveAddress);
             Peer.Beacon(le, Peer.PhoneFrame(ap, 2, 2, 0, "Phone"));
-            Assert.Equal(1, TestApp.Searched.Count(s => s.Key.ReadIPAddr == (ulong)blue));
+            Assert.Equal(1, TestApp.Searched.Count(s => s.Key.BlueAddr == (ulong)blue));
         }
 
         [Fact]
@@ -117,7 +117,7 @@ namespace Communication.Tests
         static KeyValuePair<ShareEndUser, bool> Control(long blue)
         {
             Peer.Beacon(0x20, Peer.PhoneFrame(blue, 1, 1, blue, "control"));
-            return TestApp.Wait(TestApp.Searched, s => s.Value && s.Key.ReadIPAddr == (ulong)blue);
+            return TestApp.Wait(TestApp.Searched, s => s.Value && s.Key.BlueAddr == (ulong)blue);
         }
 
         [Fact]

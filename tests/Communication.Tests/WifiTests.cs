@@ -175,7 +175,7 @@ namespace Communication.Tests
             {
                 WifiWraper.GetInstance().RestUpdateConfirm();
                 s.setTargetWifiAddr("aa:bb:cc:dd:ee:ff");
-                s.Start(new ShareEndUser { ReadIPAddr = 0xA0B0C0D0E0F1 });
+                s.Start(new ShareEndUser { BlueAddr = 0xA0B0C0D0E0F1 });
                 Assert.True(TestApp.WaitFor(() => { lock (list) return list.Count > 0; }));
                 var dev = list.Last();
                 Assert.Equal("aa:bb:cc:dd:ee:ff", dev.ToString());

@@ -928,7 +928,7 @@ namespace Communication.BlueTooth
 			    Client.OnCreateProcessor += this.Client_OnCreateProcessor;
 			    Client.OnDestroyProcessor += this.Client_OnDestroyProcessor;
 
-			    Client.Address = (long)bendpoint.ReadIPAddr;
+			    Client.Address = (long)bendpoint.BlueAddr;
 
                 // The state is set to Connecting before ConnectToService: its OnConnect, which sets
                 // the final state, may come on another thread before ConnectToService returns.

@@ -69,7 +69,7 @@ namespace Communication.BlueTooth
                 added = !_ends.TryGetValue(addr, out end);
                 if (added)
                 {
-                    end = new ShareEndUser { ReadIPAddr = addr };
+                    end = new ShareEndUser { BlueAddr = addr };
                     _ends[addr] = end;
                 }
                 end.LastActiveTime = DateTime.Now;
@@ -200,7 +200,7 @@ namespace Communication.BlueTooth
                 stale = _ends.Values.Where(e => !e.BlueClient.IsConnected && (DateTime.Now - e.LastActiveTime).TotalSeconds > StaleSeconds).ToList();
                 foreach (var end in stale)
                 {
-                    _ends.Remove(end.ReadIPAddr);
+                    _ends.Remove(end.BlueAddr);
                 }
             }
             foreach (var end in stale)

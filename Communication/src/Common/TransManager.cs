@@ -219,7 +219,7 @@ namespace Communication.Common
         /// <param name="devicename"></param>
         void OnMessageGetInfoResponse(ShareEndUser bendpoint, string devicename, string ICO, string wifidirect, int aptype,string appaddr, string appwd)
         {
-            var lgpoint = BlueToothDevice.BlueConns.Find( bendpoint.ReadIPAddr);
+            var lgpoint = BlueToothDevice.BlueConns.Find( bendpoint.BlueAddr);
             bendpoint.WifiDirectAddr = wifidirect;
             bendpoint.UserIcon = ICO;
             bendpoint.UserName = devicename;

@@ -118,7 +118,7 @@ namespace Communication.Model
     /// </summary>
     public class ShareEndUser
     {
-        public ulong ReadIPAddr { get; set; }
+        public ulong BlueAddr { get; set; }
         public string UserName { get; set; }
         public string UserIcon { get; set; }
         public string WifiDirectAddr { get; set; }
@@ -207,7 +207,7 @@ namespace Communication.Model
 
         public override string ToString()
         {
-            return string.Format("{0}[{1:X12}]", UserName, ReadIPAddr);
+            return string.Format("{0}[{1:X12}]", UserName, BlueAddr);
         }
     }
 }

@@ -663,7 +663,7 @@ namespace Communication.Wifi
                 return;
             }
 
-            if (wifiNettyFileServer.GetClientChannel(trInfo.EndUser.ReadIPAddr) != null)
+            if (wifiNettyFileServer.GetClientChannel(trInfo.EndUser.BlueAddr) != null)
             {
                 _logger.Info("SendFileWithWifi_AP send cancel");
             }
@@ -701,7 +701,7 @@ namespace Communication.Wifi
 
         internal async Task SendFileNettyCanel(TransferInfo trans)
         {
-            var channel = wifiNettyFileServer.GetClientChannel(trans.EndUser.ReadIPAddr);
+            var channel = wifiNettyFileServer.GetClientChannel(trans.EndUser.BlueAddr);
             if (channel != null)
             {
                 _logger.Info("SendCanelCommand send cancel");
@@ -724,7 +724,7 @@ namespace Communication.Wifi
 
         internal void SendMessage(ShareEndUser enduser, string msgtranInfo)
         {
-            var channel = CNettyFileServer.GetInstance().GetClientChannel(enduser.ReadIPAddr);
+            var channel = CNettyFileServer.GetInstance().GetClientChannel(enduser.BlueAddr);
             if (channel != null)
             {
                 channel.SendText(msgtranInfo);
@@ -748,7 +748,7 @@ namespace Communication.Wifi
                 {
                     var file = (PacketFile)package;
                     _logger.Info("wifiSendfile wifi 传输文件 " + file.FileFullPath);
-                    var channel = CNettyFileServer.GetInstance().GetClientChannel(btep.ReadIPAddr);
+                    var channel = CNettyFileServer.GetInstance().GetClientChannel(btep.BlueAddr);
                     if (channel == null)
                     {
                         trInfo.TranState = EmTransState.WillTransmit;
@@ -776,7 +776,7 @@ namespace Communication.Wifi
                 else if (package is PacketMultiFile)
                 {
                     _logger.Info("PacketMultiFile  ");
-                    if (CNettyFileServer.GetInstance().GetClientChannel(btep.ReadIPAddr) == null)
+                    if (CNettyFileServer.GetInstance().GetClientChannel(btep.BlueAddr) == null)
                     {
                         trInfo.TranState = EmTransState.WillTransmit;
                         _logger.Warn(string.Format("多文件传输连接没有 存在 等待? {0}", trInfo));
@@ -789,7 +789,7 @@ namespace Communication.Wifi
                     // skipped silently, and i does not advance, so later files reuse its index.
                     foreach (PacketFile innerFile in mufile.InnerFiles)
                     {
-                        var channel = CNettyFileServer.GetInstance().GetClientChannel(btep.ReadIPAddr);
+                        var channel = CNettyFileServer.GetInstance().GetClientChannel(btep.BlueAddr);
                         if (channel != null)
                         {
                             _logger.Warn(string.Format("开始发送第{0} 个文件", i));
