@@ -133,7 +133,7 @@ namespace Communication.BlueTooth
         public bool OpenBlueTooth()
 		{
 			int error = wclBluetoothManager.Open();
-		    if (error != (int)wclBluetoothError.WCL_E_SUCCESS) _logger.Error("Open Error: 0x" + ((int)error).ToString("X8"));
+		    if (error != (int)wclBluetoothError.WCL_E_SUCCESS) _logger.Error("Open Error: 0x" + error.ToString("X8"));
 		    return error == (int)wclBluetoothError.WCL_E_SUCCESS;
         }
 
@@ -143,7 +143,7 @@ namespace Communication.BlueTooth
             int error = wclBluetoothManager.Close();
             if (error != (int)wclBluetoothError.WCL_E_SUCCESS)
             {
-                _logger.Error("Open Error: 0x" + ((int)error).ToString("X8"));
+                _logger.Error("Open Error: 0x" + error.ToString("X8"));
                 return false;
             }
             return true;
@@ -170,7 +170,7 @@ namespace Communication.BlueTooth
 				int error = wclBluetoothManager.Open();
 				if (error != (int) wclBluetoothError.WCL_E_SUCCESS)
 				{
-					_logger.Error("Open Error: 0x" + ((int) error).ToString("X8"));
+					_logger.Error("Open Error: 0x" + error.ToString("X8"));
 					return error;
 				}
 
@@ -186,7 +186,7 @@ namespace Communication.BlueTooth
 				int error = wclBluetoothManager.Close();
 				if (error != (int) wclBluetoothError.WCL_E_SUCCESS)
 				{
-					_logger.Error("Stop Error: 0x" + ((int) error).ToString("X8"));
+					_logger.Error("Stop Error: 0x" + error.ToString("X8"));
 				}
                 return error;
 
@@ -276,7 +276,7 @@ namespace Communication.BlueTooth
 
                 if (error != (int) wclBluetoothError.WCL_E_SUCCESS)
                 {
-                    _logger.Info("LENOVOPOST Error: 0x" + ((int) error).ToString("X8"));
+                    _logger.Info("LENOVOPOST Error: 0x" + error.ToString("X8"));
                 }
             }
 
@@ -411,7 +411,7 @@ namespace Communication.BlueTooth
 		    int error = wclBluetoothLeBeaconWatcher.Start(wclBluetoothManager[0]);
 			if (error != (int)wclBluetoothError.WCL_E_SUCCESS)
 			{
-				_logger.Info("Error: 0x" + ((int)error).ToString("X8"));
+				_logger.Info("Error: 0x" + error.ToString("X8"));
                 // This error code sets BlueState to 0. Other errors leave BlueState unchanged.
                 if (error == 0x50005)
                 {
@@ -435,7 +435,7 @@ namespace Communication.BlueTooth
             int error = wclBluetoothLeBeaconWatcher.Stop();
             if (error != (int)wclBluetoothError.WCL_E_SUCCESS)
 			{
-				_logger.Info("Error: 0x" + ((int)error).ToString("X8"));
+				_logger.Info("Error: 0x" + error.ToString("X8"));
 				return;
 			}
         }
@@ -778,7 +778,7 @@ namespace Communication.BlueTooth
 
             if (error != (int)wclBluetoothError.WCL_E_SUCCESS)
 			{
-				_logger.Error("Error: 0x" + ((int)error).ToString("X8"));
+				_logger.Error("Error: 0x" + error.ToString("X8"));
 			}
 
             return error;
@@ -853,7 +853,7 @@ namespace Communication.BlueTooth
                 int error = Client.ReadServices(flag, out Services);
                 if (error != (int)wclBluetoothError.WCL_E_SUCCESS)
                 {
-                    _logger.Error("Error: 0x" + ((int)error).ToString("X8"));
+                    _logger.Error("Error: 0x" + error.ToString("X8"));
                     return;
                 }
 
@@ -874,7 +874,7 @@ namespace Communication.BlueTooth
                 error = Client.ReadCharacteristics(ser, flag, out var Characteristics);
                 if (error != (int)wclBluetoothError.WCL_E_SUCCESS)
                 {
-                    _logger.Error("Error: 0x" + ((int)error).ToString("X8"));
+                    _logger.Error("Error: 0x" + error.ToString("X8"));
                     return;
                 }
 
@@ -895,7 +895,7 @@ namespace Communication.BlueTooth
                 error = Client.WriteCharacteristicValue(cs, bwifiSsid, wclGattProtectionLevel.plNone);
                 if (error != (int)wclBluetoothError.WCL_E_SUCCESS)
                 {
-                    _logger.Error("Error: 0x" + ((int)error).ToString("X8"));
+                    _logger.Error("Error: 0x" + error.ToString("X8"));
                 }
 
             }

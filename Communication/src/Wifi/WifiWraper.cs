@@ -124,8 +124,8 @@ namespace Communication.Wifi
         {
             // Both handlers stay subscribed for the life of the process, so calling Initialize
             // twice makes each change be handled twice.
-            NetworkChange.NetworkAddressChanged += new NetworkAddressChangedEventHandler(NetworkChange_NetworkAddressChanged);
-            NetworkChange.NetworkAvailabilityChanged += new NetworkAvailabilityChangedEventHandler(NetworkChange_NetworkAvailabilityChanged);
+            NetworkChange.NetworkAddressChanged += NetworkChange_NetworkAddressChanged;
+            NetworkChange.NetworkAvailabilityChanged += NetworkChange_NetworkAvailabilityChanged;
         }
 
         private void NetworkChange_NetworkAvailabilityChanged(object sender, NetworkAvailabilityEventArgs e)
@@ -992,7 +992,7 @@ namespace Communication.Wifi
 
             if (interfaces.Length > 0)
             {
-                wclWiFiInterface wifiInterface = new wclWiFiInterface(new Guid(interfaces[0].Id.ToString()));
+                wclWiFiInterface wifiInterface = new wclWiFiInterface(interfaces[0].Id);
                 try
                 {
                     wclWiFiInterfaceState state;
@@ -1034,7 +1034,7 @@ namespace Communication.Wifi
                 {
                     if (interfaces.Length > 0)
                     {
-                        ClientSwitchState(new Guid(interfaces[0].Id.ToString()), On);
+                        ClientSwitchState(interfaces[0].Id, On);
                     }
                 }
             }
