@@ -210,8 +210,7 @@ namespace Communication.BlueTooth
 
         public bool IsAvailable()
         {
-            var theRadio = GetRadio();
-            return theRadio != null;
+            return GetRadio() != null;
         }
 
         public int TurnOn()
@@ -684,9 +683,7 @@ namespace Communication.BlueTooth
                         // is released.
                         _logger.Info("蓝牙正在被使用 " + Error.ToString("X"));
 
-		                var addr = Client.Address;
-
-		                var etpbCli = blueConns.Find((ulong) addr);
+		                var etpbCli = blueConns.Find((ulong) Client.Address);
 		                if (etpbCli != null)
 		                {
 			                DisConnect(etpbCli);
@@ -737,9 +734,8 @@ namespace Communication.BlueTooth
 		            if (OnClientReviceData != null)
 		            {
 			            // The Bluetooth address is a long in the library but a ulong in the connection
-			            // queue, so it is cast before Find.
-			            ulong tmpaddr = (ulong) Client.Address;
-			            var etpCli = blueConns.Find(tmpaddr);
+			            // queue, so it is cast for Find.
+			            var etpCli = blueConns.Find((ulong) Client.Address);
 
 			            if (etpCli != null)
 			            {
@@ -859,9 +855,8 @@ namespace Communication.BlueTooth
 
                 if (Services == null) return;
 
-                foreach (wclGattService item in Services)
+                foreach (wclGattService s in Services)
                 {
-                    var s = item;
                     var uuidstr = s.Uuid.IsShortUuid
                         ? s.Uuid.ShortUuid.ToString("X4")
                         : s.Uuid.LongUuid.ToString();
@@ -881,11 +876,6 @@ namespace Communication.BlueTooth
                 if (Characteristics == null) return;
 
                 var index = 0;
-                foreach (wclGattCharacteristic item in Characteristics)
-                {
-                    var csss = item;
-                    var cuuidstr = csss.Uuid.IsShortUuid ? csss.Uuid.ShortUuid.ToString("X4") : csss.Uuid.LongUuid.ToString();
-                }
 
                 _logger.Info("读取第一个属性");
 

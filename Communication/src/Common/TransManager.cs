@@ -219,7 +219,6 @@ namespace Communication.Common
         /// <param name="devicename"></param>
         void OnMessageGetInfoResponse(ShareEndUser bendpoint, string devicename, string ICO, string wifidirect, int aptype,string appaddr, string appwd)
         {
-            var lgpoint = BlueToothDevice.BlueConns.Find( bendpoint.BlueAddr);
             bendpoint.WifiDirectAddr = wifidirect;
             bendpoint.UserIcon = ICO;
             bendpoint.UserName = devicename;
@@ -488,8 +487,6 @@ namespace Communication.Common
             }
             else
             {
-                var packageMore = oldtransfer.Package as PacketMultiFile;
-                var newmorePkg = trans.Package as PacketMultiFile;
                 //多文件复制
                 _logger.Info("多文件传递不支持");
                 if (oldtransfer.SavePath == trans.SavePath)
@@ -684,7 +681,7 @@ namespace Communication.Common
         {
             JObject job = new JObject();
             job["type"] = (int)NDataType.DISCONNECT_REQUEST;
-            job["status"] = (int)SdlAction.SDL_OVER; ;
+            job["status"] = (int)SdlAction.SDL_OVER;
             job["name"] = EvritraBusiness.GetDeviceName();
             job["wifiaddr"] = EvritraBusiness.LocalWifiAddr;
             return job.ToString(Formatting.None);
@@ -1349,8 +1346,7 @@ namespace Communication.Common
                         _logger.Info("Can find transferInfo");
                         return;
                     }
-                    var client = bendpoint;
-                    OnMessageBDataMoreRequest(trans, fileindex, client);
+                    OnMessageBDataMoreRequest(trans, fileindex, bendpoint);
                 }
                 else if (ntype == (int)NDataType.B_WLB_GETINFO_2RESPON)//原来的get info response
                 {
