@@ -1259,7 +1259,7 @@ namespace Communication.Common
                 }
                 else if (ntype == (int)NDataType. PROTOCOL_HEART_PACKAGE)
                 {
-                    var respjob = "{\"type\":999,\"time\":\"" + DateTime.Now.ToShortTimeString() + "\"}";
+                    var respjob = "{\"type\":" + (int)NDataType.PROTOCOL_HEART_PACKAGE + ",\"time\":\"" + DateTime.Now.ToShortTimeString() + "\"}";
                     bendpoint.CmdChannel.SendText(respjob);
                     if (IsLogDetail)
                     {
