@@ -18,7 +18,7 @@ using Newtonsoft.Json;
 namespace Communication.Common
 {
     /// <summary>
-    /// 6 传输控制
+    /// 传输控制
     /// </summary>
     class TransManager
     {
