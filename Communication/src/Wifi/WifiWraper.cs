@@ -454,8 +454,8 @@ namespace Communication.Wifi
         /// start that fails or times out clears bRunWifiDirectServer, so the next call tries again.
         /// </summary>
         public  async Task StartWifiMantual(bool startSelfFileServer = true, string targetWifiAddr="") {
-            var startwifiap = false;
-            var startftpserver = false;
+            var startwifidirect = false;
+            var startfileserver = false;
 
             if (!bRunWifiDirectServer)
             {
@@ -478,8 +478,8 @@ namespace Communication.Wifi
                     try
                     {
                         // Wait blocks the calling thread for up to ten seconds. On a timeout the
-                        // init keeps running in the background and startwifiap can change after it
-                        // is logged.
+                        // init keeps running in the background and startwifidirect can change after
+                        // it is logged.
                         Task.Run(() =>
                          {
                              try
@@ -490,7 +490,7 @@ namespace Communication.Wifi
                                  }
                                  
                                  _logger.Info("启动Wifi direct 服务--完毕");
-                                 startwifiap = true;
+                                 startwifidirect = true;
                              }
                              catch (Exception ex)
                              {
@@ -502,7 +502,7 @@ namespace Communication.Wifi
                     {
                         _logger.Error(ex, "wifi direct 启动失败 ");
                     }
-                    bRunWifiDirectServer = startwifiap;
+                    bRunWifiDirectServer = startwifidirect;
                 }
             }
 
@@ -517,7 +517,7 @@ namespace Communication.Wifi
                         _logger.Info("启动 文件传输server");
                         StartFileTransServer();
                         _logger.Info("启动 文件传输server 完成");
-                        startftpserver = true;
+                        startfileserver = true;
                     });
                     bRunFileServer = true;
                 }
@@ -527,7 +527,7 @@ namespace Communication.Wifi
                 _logger.Error(ex);
             }
 
-            _logger.Info("启动相关服务完成: " + (startwifiap ? "[启动Wifi直连] " : " ") + (startftpserver ? "[启动文件服务] " : " "));
+            _logger.Info("启动相关服务完成: " + (startwifidirect ? "[启动Wifi直连] " : " ") + (startfileserver ? "[启动文件服务] " : " "));
         }
 
         /// <summary>
